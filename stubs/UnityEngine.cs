@@ -225,15 +225,13 @@ namespace UnityEngine
         public Transform[] bones { get; set; }
         public Transform rootBone { get; set; }
 
-        public void BakeMesh(Mesh mesh) => mesh.vertices = (Vector3[])sharedMesh.m_Vertices.Clone();
+        public void BakeMesh(Mesh mesh) => mesh.vertices = (Vector3[])sharedMesh.vertices.Clone();
     }
 
     public class Mesh : Object
     {
-        internal Vector3[] m_Vertices = Array.Empty<Vector3>();
-
         public bool isReadable { get; private set; } = true;
-        public Vector3[] vertices { get => m_Vertices; set => m_Vertices = value; }
+        public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
         public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
 
         public void UploadMeshData(bool markNoLongerReadable)
@@ -257,8 +255,8 @@ namespace UnityEngine
         {
             private readonly Mesh m_Mesh;
             internal MeshData(Mesh mesh) { m_Mesh = mesh; }
-            public int vertexCount => m_Mesh.m_Vertices.Length;
-            public void GetVertices(Unity.Collections.NativeArray<Vector3> outVertices) => outVertices.CopyFrom(m_Mesh.m_Vertices);
+            public int vertexCount => m_Mesh.vertices.Length;
+            public void GetVertices(Unity.Collections.NativeArray<Vector3> outVertices) => outVertices.CopyFrom(m_Mesh.vertices);
         }
     }
 }
