@@ -236,7 +236,7 @@ namespace RENDAREN.FingerPen
                     try
                     {
                         meshDataArray[0].GetVertices(vertices);
-                        boneWeights.CopyFrom(mesh.boneWeights);
+                        boneWeights.CopyFrom(readMesh.boneWeights);
                         for (int b = 0; b < matchCount; b++)
                         {
                             boneIndicesNA[b] = smrBoneIndices[b];
@@ -244,8 +244,7 @@ namespace RENDAREN.FingerPen
                         }
 
                         Transform meshSpaceRef = smr.rootBone ? smr.rootBone : smr.transform;
-                        Matrix4x4 meshToWorld = Matrix4x4.TRS(smr.transform.position, smr.transform.rotation, meshSpaceRef.lossyScale)
-                                             * Matrix4x4.TRS(Vector3.zero, Quaternion.identity, smr.transform.localScale);
+                        Matrix4x4 meshToWorld = Matrix4x4.TRS(smr.transform.position, smr.transform.rotation, meshSpaceRef.lossyScale);
 
                         var jobData = new ProcessVerticesBatchJob
                         {

@@ -2,7 +2,7 @@
 // Only the members that FingerPen, its tests and its example call. The math is real (System.Numerics):
 // a transform hierarchy of local position, rotation and scale, TRS matrices, bounds.
 // Not the engine: nothing renders, no constraint moves its transform, BakeMesh copies the shared mesh's
-// vertices as they stand (no skinning), and SetParent keeps the local values (worldPositionStays is not stood in for).
+// vertices and bone weights as they stand (no skinning), and SetParent keeps the local values (worldPositionStays is not stood in for).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -225,14 +225,21 @@ namespace UnityEngine
         public Transform[] bones { get; set; }
         public Transform rootBone { get; set; }
 
-        public void BakeMesh(Mesh mesh) => mesh.vertices = (Vector3[])sharedMesh.vertices.Clone();
+        public void BakeMesh(Mesh mesh)
+        {
+            mesh.vertices = (Vector3[])sharedMesh.vertices.Clone();
+            mesh.boneWeights = (BoneWeight[])sharedMesh.m_BoneWeights.Clone();
+        }
     }
 
     public class Mesh : Object
     {
         public bool isReadable { get; private set; } = true;
         public Vector3[] vertices { get; set; } = Array.Empty<Vector3>();
-        public BoneWeight[] boneWeights { get; set; } = Array.Empty<BoneWeight>();
+        internal BoneWeight[] m_BoneWeights = Array.Empty<BoneWeight>();
+
+        // As in Unity, a mesh that isn't readable gives script an empty array of bone weights.
+        public BoneWeight[] boneWeights { get => isReadable ? m_BoneWeights : Array.Empty<BoneWeight>(); set => m_BoneWeights = value; }
 
         public void UploadMeshData(bool markNoLongerReadable)
         {

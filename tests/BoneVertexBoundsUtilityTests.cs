@@ -24,12 +24,12 @@ namespace RENDAREN.FingerPen.Tests
 
         private static BoneWeight W(int bone, float weight) => new BoneWeight { boneIndex0 = bone, weight0 = weight };
 
-        private Mesh Skin(Transform[] bones, Vector3[] vertices, BoneWeight[] weights)
+        private SkinnedMeshRenderer Skin(Transform[] bones, Vector3[] vertices, BoneWeight[] weights)
         {
             SkinnedMeshRenderer smr = Add<SkinnedMeshRenderer>(Node("Skin", _root, 0, 0, 0));
             smr.bones = bones;
             smr.sharedMesh = new Mesh { vertices = vertices, boneWeights = weights };
-            return smr.sharedMesh;
+            return smr;
         }
 
         private static void AssertBounds(BoundsResult r, Vector3 center, Vector3 size)
@@ -73,13 +73,18 @@ namespace RENDAREN.FingerPen.Tests
 
             AssertBounds(results[0], V(0.5f, 0.25f, 0), V(1, 0.5f, 0.01f));
             AssertBounds(results[1], V(0, 0.75f, -0.5f), V(0.01f, 0.5f, 1));
+
+            // The renderer's own scale counts once.
+            Transform tip = Node("Tip", _root, 0, 0, 0);
+            Skin(new[] { tip }, new[] { V(0, 1, 0), V(1, 0, 0) }, new[] { W(0, 1f), W(0, 1f) }).transform.localScale = V(2, 2, 2);
+            AssertBounds(CalculateBounds(tip, 0.5f, Flags.IncludeSkinnedMesh), V(1, 1, 0), V(2, 2, 0.01f));
         }
 
         [Fact]
         public void SkinnedMesh_ThatIsNotReadable_IsBakedFirst()
         {
             Transform bone = Node("Index", _root, 0, 1, 0);
-            Skin(new[] { bone }, new[] { V(0, 1, 0), V(0, 2, 0) }, new[] { W(0, 1f), W(0, 1f) }).UploadMeshData(true);
+            Skin(new[] { bone }, new[] { V(0, 1, 0), V(0, 2, 0) }, new[] { W(0, 1f), W(0, 1f) }).sharedMesh.UploadMeshData(true);
 
             AssertBounds(CalculateBounds(bone, 0.5f, Flags.IncludeSkinnedMesh), V(0, 0.5f, 0), V(0.01f, 1, 0.01f));
         }
