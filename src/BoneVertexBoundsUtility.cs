@@ -292,7 +292,7 @@ namespace RENDAREN.FingerPen
             }
             finally
             {
-                if (!mesh.isReadable && (UnityEngine.Object)readMesh != (UnityEngine.Object)mesh)
+                if (!mesh.isReadable && readMesh != mesh)
                     UnityEngine.Object.Destroy(readMesh);
                 if (tempGo != null)
                     UnityEngine.Object.Destroy(tempGo);
