@@ -45,7 +45,7 @@ namespace RENDAREN.FingerPen
 
             float dt = Time.deltaTime;
             // fixed speed in 1/s
-            float speed = 20f;
+            float speed = 1f / TransitionTime;
 
             // Drive independent lerps — no dependency on FingerRig state
             Left  = UpdateHand(Left,  leftRequested,  dt, speed);
