@@ -77,8 +77,8 @@ namespace RENDAREN.FingerPen
 
         private static void ProcessHand(float[] muscles, CVRInputManager input, bool left, float penLerp, bool forcePoint)
         {
-            HandFingerInputs na = HandFingerInputs.FromMuscles(muscles, left);
-            HandFingerInputs withPen = na;
+            HandFingerInputs natural = HandFingerInputs.FromMuscles(muscles, left);
+            HandFingerInputs withPen = natural;
             withPen.index1      = 0.7f;
             withPen.index2      = 0.7f;
             withPen.index3      = 0.7f;
@@ -92,7 +92,7 @@ namespace RENDAREN.FingerPen
                 withPen.pinky1 = -1f; withPen.pinky2 = -1f; withPen.pinky3 = -1f; withPen.pinkySpread = 0f;
             }
 
-            HandFingerInputs result = HandFingerInputs.Lerp(na, withPen, penLerp);
+            HandFingerInputs result = HandFingerInputs.Lerp(natural, withPen, penLerp);
             result.WriteToInput(input, left);
         }
 
